@@ -127,7 +127,7 @@ namespace PCIe3660_NET
 
             // The index is later cast to byte, so values above 255 would wrap, for example 256
             // becomes 0.
-            if (index < 0 || index > boardNum)
+            if (index < 0 || index >= boardNum)
             {
                 Console.WriteLine("index not valid");
                 return null;
