@@ -74,7 +74,7 @@ public class JobTests
     {
         Set("PCIE3660_BOARDS", "1");
         Set("PCIE3660_AIN", "11,22,33");
-        var board = PCIe3660.OpenBoard(0);
+        using var board = PCIe3660.OpenBoard(0);
 
         Assert.Equal(0, board.InitAnalogInputModule(2, 1, 0, 0, 0, 5));
         Assert.Equal(0, board.Read1AnalogInputModule(2, out ulong value));

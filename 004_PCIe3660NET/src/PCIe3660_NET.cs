@@ -75,7 +75,7 @@ namespace PCIe3660_NET
         public static extern short i_PCIe3660_WriteDigOut(IntPtr deviceHandle, UInt16 value);
     }
 
-    public class PCIe3660
+    public class PCIe3660 : IDisposable
     {
         private int index;
         private IntPtr handle;
@@ -99,14 +99,24 @@ namespace PCIe3660_NET
         }
 
         /// <summary>
-        /// The finalizer is the only place the board is closed. Until the garbage collector
-        /// finalizes the object, the native handle stays open.
+        /// Closes the board when the caller did not call Dispose.
         /// </summary>
         ~PCIe3660()
         {
             DllImport.i_PCIe3660_CloseBoard(handle);
             index = -1;
             handle = IntPtr.Zero;
+        }
+
+        /// <summary>
+        /// Closes the board once the caller has finished with it.
+        /// </summary>
+        public void Dispose()
+        {
+            DllImport.i_PCIe3660_CloseBoard(handle);
+            index = -1;
+            handle = IntPtr.Zero;
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
