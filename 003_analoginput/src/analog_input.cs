@@ -20,7 +20,7 @@ namespace analog_input
             Console.WriteLine("* * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * \n");
 
             pcie3660 p = new pcie3660();
-            status = p.InitAndStartAcquisition((byte)1, (byte)1, (byte)0, (byte)0, (byte)0, (byte)5, (byte)1, (byte)0, (byte)0, (uint)1024 * 1024);
+            status = p.InitAndStartAcquisition(1, 1, 0, 0, 0, 5, 1, 0, 0, 1024 * 1024);
             if (status != 0)
             {
                Console.WriteLine("Error PCIe3660.InitAndStartAcquisition {0}\n", status);
