@@ -86,12 +86,8 @@ namespace analog_input
         public int ReadDigOut(out ushort DigOut)
         {
             int icReturn = 0;
-            ushort wDigOut;
             
-            icReturn = board.ReadDigOut(out wDigOut);
-            // Copied through a local so the out parameter is assigned even if the board call
-            // leaves wDigOut untouched by its own contract.
-            DigOut = wDigOut;
+            icReturn = board.ReadDigOut(out DigOut);
             
 
             if (icReturn != 0)
