@@ -151,11 +151,11 @@ namespace PCIe3660_NET
                 return null;
             }
 
-            PCIe3660 afe = new PCIe3660();
+            PCIe3660 board = new PCIe3660();
 
-            afe.index = index;
-            afe.handle = h;
-            return afe;
+            board.index = index;
+            board.handle = h;
+            return board;
         }
 
         /// <summary>
