@@ -21,9 +21,9 @@ namespace analog_input
 
      
             // Open the board
-            pcie3660 Pci3660 = new pcie3660();
+            pcie3660 pcie3660 = new pcie3660();
             // A failed open prints two messages, one here and one inside OpenBoard.
-            icReturn = Pci3660.OpenBoard();
+            icReturn = pcie3660.OpenBoard();
             if (icReturn != 0) 
             { 
                 Console.WriteLine("Issue while opening the board");
@@ -31,7 +31,7 @@ namespace analog_input
             else
             {
                 // Read the digital input
-                icReturn = Pci3660.ReadDigIn(out wDigIn);
+                icReturn = pcie3660.ReadDigIn(out wDigIn);
                 // The value is printed before the return code is checked, so on failure it shows
                 // whatever ReadDigIn left in wDigIn.
                 Console.WriteLine("PCIe3660.ReadDigIn DigIn is {0}", wDigIn);

@@ -19,19 +19,19 @@ namespace analog_input
             Console.WriteLine("*                 Acquisition sample program                        * \n");
             Console.WriteLine("* * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * * \n");
 
-            pcie3660 p = new pcie3660();
-            status = p.InitAndStartAcquisition(1, 1, 0, 0, 0, 5, 1, 0, 0, 1024 * 1024);
+            pcie3660 pcie3660 = new pcie3660();
+            status = pcie3660.InitAndStartAcquisition(1, 1, 0, 0, 0, 5, 1, 0, 0, 1024 * 1024);
             if (status != 0)
             {
                Console.WriteLine("Error PCIe3660.InitAndStartAcquisition {0}\n", status);
                // On failure the release also runs here, so ReleaseAcquisition is called twice on
                // that path.
-               p.ReleaseAcquisition();
+               pcie3660.ReleaseAcquisition();
             }
 
             Console.WriteLine("\nPress any key to end...");
             Console.ReadKey();
-            p.ReleaseAcquisition();
+            pcie3660.ReleaseAcquisition();
 
             Console.WriteLine("\nPress any key to end...");
             Console.ReadKey();
