@@ -103,9 +103,7 @@ namespace PCIe3660_NET
         /// </summary>
         ~PCIe3660()
         {
-            DllImport.i_PCIe3660_CloseBoard(handle);
-            index = -1;
-            handle = IntPtr.Zero;
+            Dispose();
         }
 
         /// <summary>
